@@ -18,7 +18,7 @@ internal static class Program {
   if (args.Length == 2 && args[0] == "--check") { try { var d = Reader.Read().GetAwaiter().GetResult(); File.WriteAllText(args[1], Json.Write(d)); } catch (Exception e) { File.WriteAllText(args[1], Json.Write(new { error = e.Message })); Environment.ExitCode = 1; } return; }
   if (args.Length == 2 && args[0] == "--test") { try { Tests.Run(); File.WriteAllText(args[1], "PASS: missing values, bucket selection, clamps, reset expiry, durations, unknown buckets, malformed values."); } catch (Exception e) { File.WriteAllText(args[1], e.ToString()); Environment.ExitCode = 1; } return; }
   // The named mutex keeps a single widget per session; later launches only show a message.
-  bool first; using (var m = new Mutex(true, "Local\\PixelUsageWidget", out first)) { if(!first){ MessageBox.Show("Pixel Usage is already running. Look for its window on your taskbar.","Pixel Usage"); return; } SetProcessDPIAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new Widget()); }
+  bool first; using (var m = new Mutex(true, "Local\\PixelUsageWidget", out first)) { if(!first){ MessageBox.Show("Pixel Usage is already running. Look for its window on your taskbar.","Pixel Usage"); return; } try{SetProcessDPIAware();}catch(EntryPointNotFoundException){} Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new Widget()); }
  }
 }
 
