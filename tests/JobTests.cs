@@ -17,6 +17,14 @@ public class JobTests
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory, Prefs = Path.Combine(Dir, "preferences.json");
     static JobTests() { Environment.SetEnvironmentVariable("PATH", Dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
 
+    static string Home(string rateLimits)
+    {
+        var home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        if (rateLimits != null) File.WriteAllText(Path.Combine(home, "rate-limits.json"), rateLimits);
+        return home;
+    }
+
     static int RunExe(string mode, string home, out string written)
     {
         var file = Path.GetTempFileName();
@@ -91,6 +99,37 @@ public class JobTests
             Func<int, int, int> lit = (from, to) => Enumerable.Range(from, to - from).Sum(x => Enumerable.Range(0, 14).Count(y => bitmap.GetPixel(x, y).A != 0));
             Assert.Equal(0, lit(0, 12));
             Assert.Equal(18 * 4, lit(12, 24));
+        }
+    }
+
+    [Fact]
+    public void CheckWritesTheSnapshotFromTheStandIn()
+    {
+        string written;
+        var home = Home("{\"rateLimitsByLimitId\":{\"codex\":{\"limitId\":\"codex\",\"planType\":\"pro\",\"primary\":{\"usedPercent\":25,\"windowDurationMins\":300},\"secondary\":{\"usedPercent\":60.5,\"windowDurationMins\":10080}}}}");
+        Assert.Equal(0, RunExe("--check", home, out written));
+        Assert.Equal("{\"Primary\":{\"Remaining\":75,\"Minutes\":300,\"Reset\":null,\"Expired\":false},\"Secondary\":{\"Remaining\":39.5,\"Minutes\":10080,\"Reset\":null,\"Expired\":false},\"Plan\":\"pro\",\"Bucket\":\"codex\"}", written);
+    }
+
+    [Fact]
+    public void CheckWritesTheErrorWhenNotSignedIn()
+    {
+        string written;
+        Assert.Equal(1, RunExe("--check", Home(null), out written));
+        Assert.Equal("{\"error\":\"Usage unavailable. Check your Codex sign-in.\"}", written);
+    }
+
+    [Fact]
+    public void ShownWidgetReadsThroughTheStandInAndGoesLive()
+    {
+        Environment.SetEnvironmentVariable("CODEX_HOME", Home("{\"rateLimits\":{\"primary\":{\"usedPercent\":12,\"windowDurationMins\":300},\"secondary\":{\"usedPercent\":95,\"windowDurationMins\":10080}}}"));
+        using (var w = new Widget())
+        {
+            w.Show();
+            for (var until = DateTime.UtcNow.AddSeconds(20); !(w.AccessibleDescription ?? "").StartsWith("LIVE") && DateTime.UtcNow < until; Thread.Sleep(50)) { Application.DoEvents(); w.Refresh(); }
+            Assert.StartsWith("LIVE / ", w.AccessibleDescription);
+            Assert.Contains("5 HOUR: 88 percent remaining", w.AccessibleDescription);
+            Assert.Contains("WEEKLY: 5 percent remaining", w.AccessibleDescription);
         }
     }
 }
