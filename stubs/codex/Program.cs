@@ -9,10 +9,10 @@ using System.Web.Script.Serialization;
 
 internal static class Program {
  static void Main(){
-  var json=new JavaScriptSerializer();var home=Environment.GetEnvironmentVariable("CODEX_HOME")??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".codex");string line;
+  var json=new JavaScriptSerializer();var file=Path.Combine(Environment.GetEnvironmentVariable("CODEX_HOME")??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".codex"),"rate-limits.json");string line;
   // Lines that fail to parse and notices without an id get no answer; stdin closing ends the server.
   while((line=Console.ReadLine())!=null){Dictionary<string,object> m;try{m=json.Deserialize<Dictionary<string,object>>(line);}catch{continue;}object id,method;if(m==null||!m.TryGetValue("id",out id))continue;m.TryGetValue("method",out method);
-   object result=null,error=null;var file=Path.Combine(home,"rate-limits.json");
+   object result=null,error=null;
    if(Equals(method,"initialize"))result=new{userAgent="codex stand-in"};
    else if(!Equals(method,"account/rateLimits/read"))error=new{code=-32601,message="Method not found: "+method};
    else if(File.Exists(file))result=json.DeserializeObject(File.ReadAllText(file));
