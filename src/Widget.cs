@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 
 internal sealed class Widget : Form
 {
-    Color ink, muted, cyan, purple, amber, track;
+    Color ink, muted, primary, secondary, warning, track;
     string themeId = "classic";
     readonly ContextMenuStrip themeMenu = new ContextMenuStrip();
     readonly System.Windows.Forms.Timer clock = new System.Windows.Forms.Timer();
@@ -114,7 +114,7 @@ internal sealed class Widget : Form
         var theme = Palette.All.FirstOrDefault(t => t.Id == id) ?? Palette.All[0];
         themeId = theme.Id;
         BackColor = theme.Background;
-        ink = theme.Ink; muted = theme.Muted; cyan = theme.Primary; purple = theme.Secondary; amber = theme.Warning; track = theme.Track;
+        ink = theme.Ink; muted = theme.Muted; primary = theme.Primary; secondary = theme.Secondary; warning = theme.Warning; track = theme.Track;
         foreach (RetroButton button in Controls.OfType<RetroButton>())
         {
             button.BackColor = theme.Button;
@@ -267,7 +267,7 @@ internal sealed class Widget : Form
         Graphics g = e.Graphics;
         // The border and grip are drawn in raw client pixels before the transform, so they always
         // hug the window edge.
-        using (Pen outer = new Pen(purple, 2)) g.DrawRectangle(outer, 1, 1, ClientSize.Width - 3, ClientSize.Height - 3);
+        using (Pen outer = new Pen(secondary, 2)) g.DrawRectangle(outer, 1, 1, ClientSize.Width - 3, ClientSize.Height - 3);
         using (Pen grip = new Pen(muted)) for (int i = 0; i < 3; i++) g.DrawLine(grip, ClientSize.Width - 6 - i * 4, ClientSize.Height - 5, ClientSize.Width - 5, ClientSize.Height - 6 - i * 4);
         PointF o = ContentOrigin; g.TranslateTransform(o.X, o.Y); g.ScaleTransform(ContentScale, ContentScale); g.SmoothingMode = SmoothingMode.None;
         using (Pen rule = new Pen(track))
@@ -275,14 +275,14 @@ internal sealed class Widget : Form
             g.DrawLine(rule, 18, 52, 342, 52);
             g.DrawLine(rule, 18, 267, 342, 267);
         }
-        Pixel.Draw(g, "PIXEL USAGE", 18, 20, 2, purple);
+        Pixel.Draw(g, "PIXEL USAGE", 18, 20, 2, secondary);
         Label(g, data == null ? "CODEX / CONNECTING" : Clip(data.Bucket.ToUpperInvariant() + " / " + (data.Plan ?? "ACCOUNT").ToUpperInvariant(), 33), 18, 62, muted);
-        Meter(g, data == null ? null : data.Primary, "WINDOW 1", 90, cyan);
-        Meter(g, data == null ? null : data.Secondary, "WINDOW 2", 183, purple);
+        Meter(g, data == null ? null : data.Primary, "WINDOW 1", 90, primary);
+        Meter(g, data == null ? null : data.Secondary, "WINDOW 2", 183, secondary);
         // A read in progress takes precedence over an error in the status text.
         string status = busy ? "READING..." : error != null ? (data == null ? "OFFLINE / RETRYING" : "STALE / RETRYING") : data == null ? "WAITING FOR DATA" : "LIVE / " + Math.Max(0, (int)(DateTime.UtcNow - updated).TotalSeconds) + "S AGO";
-        using (SolidBrush dot = new SolidBrush(error != null ? amber : cyan)) g.FillRectangle(dot, 19, 290, 6, 6);
-        Label(g, status, 32, 285, error != null ? amber : muted);
+        using (SolidBrush dot = new SolidBrush(error != null ? warning : primary)) g.FillRectangle(dot, 19, 290, 6, 6);
+        Label(g, status, 32, 285, error != null ? warning : muted);
         Label(g, "AUTO 60S", 18, 306, muted);
         AccessibleDescription = status + ". " + (data == null ? "Usage unavailable" : Describe(data.Primary) + ". " + Describe(data.Secondary));
     }
@@ -301,7 +301,7 @@ internal sealed class Widget : Form
     {
         var hasValue = w != null && w.Remaining.HasValue;
         // At 10% or less the meter switches to the warning colour.
-        if (hasValue && w.Remaining.Value <= 10) color = amber;
+        if (hasValue && w.Remaining.Value <= 10) color = warning;
         bool stale = error != null || (w != null && w.Expired);
         Pixel.Draw(g, w == null ? fallback : Clip(w.Label(fallback), 15), 18, y, 2, ink);
         Label(g, "REMAINING", 18, y + 20, muted);
