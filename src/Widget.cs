@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
-using System.Runtime.InteropServices;
 
 internal sealed class Widget : Form
 {
@@ -50,9 +49,8 @@ internal sealed class Widget : Form
         tips.SetToolTip(edit, "Choose a color theme");
         foreach (var theme in Palette.All)
         {
-            var selected = theme;
             var item = new ToolStripMenuItem(theme.Name) { Tag = theme.Id };
-            item.Click += delegate { ApplyTheme(selected.Id); Save(); };
+            item.Click += delegate { ApplyTheme(theme.Id); Save(); };
             themeMenu.Items.Add(item);
         }
         edit.Click += delegate { themeMenu.Show(edit, new Point(0, edit.Height)); };
@@ -148,10 +146,9 @@ internal sealed class Widget : Form
                                 (int)Math.Max(MinimumSize.Height, Math.Min(bounds.Height, height.Value)));
             if (savedX.HasValue && savedY.HasValue)
             {
-                var restored = new Rectangle((int)savedX.Value, (int)savedY.Value, Width, Height);
                 Location = new Point(
-                    Math.Max(bounds.Left, Math.Min(bounds.Right - Width, restored.X)),
-                    Math.Max(bounds.Top, Math.Min(bounds.Bottom - Height, restored.Y)));
+                    Math.Max(bounds.Left, Math.Min(bounds.Right - Width, (int)savedX.Value)),
+                    Math.Max(bounds.Top, Math.Min(bounds.Bottom - Height, (int)savedY.Value)));
             }
             if (Json.Get(values, "pin") is bool) TopMost = (bool)values["pin"];
             // A missing or unknown theme id falls back to the first palette.
@@ -293,11 +290,11 @@ internal sealed class Widget : Form
     /// </summary>
     static string Clip(string s, int n) { return s.Length > n ? s.Substring(0, n - 3) + "..." : s; }
     static string Describe(WindowUsage w) { return w.Label("Window") + ": " + (w.Remaining.HasValue ? w.Remaining.Value.ToString("0.#") + " percent remaining" : "unavailable") + ", " + w.ResetText(); }
-    void Label(System.Drawing.Graphics g, string s, int x, int y, Color color)
+    void Label(Graphics g, string s, int x, int y, Color color)
     {
         using (SolidBrush brush = new SolidBrush(color)) g.DrawString(s, small, brush, x, y);
     }
-    void Meter(System.Drawing.Graphics g, WindowUsage w, string fallback, int y, Color color)
+    void Meter(Graphics g, WindowUsage w, string fallback, int y, Color color)
     {
         var hasValue = w != null && w.Remaining.HasValue;
         // At 10% or less the meter switches to the warning colour.
